@@ -4,7 +4,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Common;
 
 namespace TreeRibbons
 {
