@@ -70,7 +70,10 @@ static class Program
             case "look": p.LookAt(new Vector3(F(a[1]), F(a[2]), F(a[3]))); Say("looking at " + (p.GetHoverObject(5f, out _, out _)?.transform.parent?.name ?? "nothing")); break;
             case "give": Say(p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(a[1]), int.Parse(a[2])) ? "given" : "not given: no such item, or no room"); break;
             case "craft": p.Craft(a[1]); break;
-            case "use": p.UseHotbarItem(p.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == a[1])); break;
+            case "use":
+                ItemDrop.ItemData item = p.GetInventory().GetAllItems().Find(i => i.m_dropPrefab.name == a[1]);
+                if (item != null) p.UseHotbarItem(item); else Say("no " + a[1] + " in the inventory");
+                break;
             case "click": p.SetControls(a[1] == "left", false, a[1] == "right", false, false, false); break;
             case "take": p.AltInteract(); break;
             case "hover": Say("hover: " + p.GetHoverText().Replace("\n", "\n  ")); break;
@@ -183,8 +186,10 @@ static class Program
             if (!r.name.StartsWith("sylero_tree_ribbon")) continue;
             Mesh m = r.GetComponent<MeshFilter>().sharedMesh;
             Transform under = r.transform.parent;
-            Say("  drawn: " + r.name + (under != null ? " under " + under.parent?.name + "/" + under.name : " in the world") + " at " + r.transform.position +
-                ", " + m.vertexCount + " vertices, " + m.GetTriangles(0).Length / 3 + " triangles, " + (r.bounds.size.x * 100f).ToString("0") + " cm across, " +
+            var box = new Bounds(r.transform.localToWorldMatrix.MultiplyPoint3x4(m.vertices[0]), Vector3.zero);
+            foreach (Vector3 v in m.vertices) box.Encapsulate(r.transform.localToWorldMatrix.MultiplyPoint3x4(v));
+            Say("  drawn: " + r.name + (under != null ? " under " + under.parent?.name + "/" + under.name : " in the world") + " at " + box.center +
+                ", " + m.vertexCount + " vertices, " + m.GetTriangles(0).Length / 3 + " triangles, " + (box.size.x * 100f).ToString("0") + " cm across, " +
                 r.sharedMaterial.name + (r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.Off ? ", no shadow" : ""));
         }
     }

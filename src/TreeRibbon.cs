@@ -384,6 +384,8 @@ namespace TreeRibbons
             if (now || rev != m_seen || m_lookVersion != Ribbons.LookVersion)
             {
                 m_seen = rev;
+                // Another look in use takes the old one down, so it is drawn again in the new one.
+                if (m_lookVersion != Ribbons.LookVersion) Clear();
                 m_lookVersion = Ribbons.LookVersion;
                 bool ribboned = zdo.GetBool(Ribbons.KeyOn, false);
                 // Nothing to see on a server that isn't showing a screen, either.

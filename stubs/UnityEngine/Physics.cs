@@ -60,14 +60,15 @@ namespace UnityEngine
                 if (t >= 0f && y >= lo && y <= hi) best = t;
             }
             // The caps: half spheres above and below.
-            foreach (float capY in new[] { lo, hi })
+            for (int cap = 0; cap < 2; cap++)
             {
+                float capY = cap == 0 ? lo : hi;
                 Vector3 oc = ray.origin - new Vector3(mid.x, capY, mid.z);
                 float bb = Vector3.Dot(oc, d), cc = oc.sqrMagnitude - r * r;
                 if (bb * bb - cc < 0f) continue;
                 float t = -bb - (float)Math.Sqrt(bb * bb - cc);
                 float y = ray.origin.y + d.y * t;
-                if (t >= 0f && t < best && (capY == lo ? y <= lo : y >= hi)) best = t;
+                if (t >= 0f && t < best && (cap == 0 ? y <= lo : y >= hi)) best = t;
             }
             if (best > maxDistance) return false;
             hit.distance = best;
