@@ -93,7 +93,7 @@ namespace TreeRibbons.Tests
             foreach (KeyValuePair<FieldInfo, object> pair in s_first) pair.Key.SetValue(null, pair.Value);
             foreach (Type t in types)
                 foreach (FieldInfo f in t.GetFields(all))
-                    if (f.IsInitOnly && !t.IsGenericTypeDefinition && f.GetValue(null) is IEnumerable c && !(c is Array))
+                    if (!f.IsLiteral && !t.IsGenericTypeDefinition && f.GetValue(null) is IEnumerable c && !(c is Array) && !(c is string))
                         c.GetType().GetMethod("Clear")?.Invoke(c, null);
         }
     }
