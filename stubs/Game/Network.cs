@@ -67,9 +67,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_owner;
     public void ClaimOwnership() => m_owner = true;
-
-    // The host's part: another machine owns this object now.
-    public void LoseOwnership() => m_owner = false;
     internal void ResetZDO() => m_zdo = null;
 }
 

@@ -92,7 +92,6 @@ namespace UnityEngine
         private float[] m_m;
         private Matrix4x4(float[] m) { m_m = m; }
         private float[] M => m_m ?? (m_m = Identity());
-        public float this[int row, int column] => M[row * 4 + column];
         public static Matrix4x4 identity => new Matrix4x4(Identity());
         private static float[] Identity() => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 

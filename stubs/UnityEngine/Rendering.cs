@@ -29,7 +29,6 @@ namespace UnityEngine
         public bool isReadable => m_readable;
         public int vertexCount => m_vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals => (Vector3[])m_normals.Clone();
 
         public int subMeshCount
         {
@@ -185,12 +184,9 @@ namespace UnityEngine
         public Color color { get => Get("_Color", Color.white); set => SetColor("_Color", value); }
         public Texture GetTexture(string property) => Get<Texture>(property, null);
         public void SetTexture(string property, Texture value) => m_values[property] = value;
-        public float GetFloat(string property) => Get(property, 0f);
         public void SetFloat(string property, float value) => m_values[property] = value;
         public void SetColor(string property, Color value) => m_values[property] = value;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -216,8 +212,6 @@ namespace UnityEngine
             height = h;
             m_pixels = new Color32[w * h];
         }
-
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
 
         public void SetPixels32(Color32[] colors)
         {
