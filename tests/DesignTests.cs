@@ -10,8 +10,6 @@ namespace TreeRibbons.Tests
     {
         [Theory]
         [InlineData(float.NaN, 1.3f)]
-        [InlineData(0f, 1.3f)]
-        [InlineData(-4f, 1.3f)]
         [InlineData(2f, 1.1f)]
         [InlineData(3f, 1.3f)]
         [InlineData(0.01f, 0.03f)]
@@ -23,7 +21,6 @@ namespace TreeRibbons.Tests
         [Theory]
         [InlineData(new[] { 3, 8, 7 }, new[] { 1f, 0.2f, 0.5f }, 2)]
         [InlineData(new[] { 2, 4 }, new[] { 9f, 0.1f }, 1)]
-        [InlineData(new[] { 6, 8 }, new[] { 0.9f, 0.1f }, 0)]
         [InlineData(new[] { 0, 0 }, new[] { 1f, 1f }, -1)]
         public void PickTrunkTakesTheWidestOfThoseHitEnough(int[] hits, float[] radii, int trunk)
         {

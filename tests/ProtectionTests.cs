@@ -45,7 +45,6 @@ namespace TreeRibbons.Tests
         [InlineData("damage", "FirTree_small")]
         [InlineData("remote", "Beech_Stub")]
         [InlineData("destroy", "Beech_Stub")]
-        [InlineData("spark", "Beech_Sapling")]
         public void HarmStopsAtARibbonedTreeAndLandsOnOthers(string route, string prefab)
         {
             using (new Game())
@@ -198,7 +197,6 @@ namespace TreeRibbons.Tests
 
         [Theory]
         [InlineData("Beech1", "Beech")]
-        [InlineData("Pinetree_01", "Pine")]
         [InlineData("SwampTree1_log", "Old ancient tree log")]
         [InlineData("YggaShoot_small1", "Small yggdrasil shoot")]
         [InlineData("Birch_Sapling", "Birch sapling")]

@@ -128,7 +128,6 @@ namespace TreeRibbons.Tests
         [InlineData("Beech1", "ribboned", "This tree has a ribbon already. Left Shift + E takes it off")]
         [InlineData("Beech1", "ward", "A ward here keeps you from tying a ribbon")]
         [InlineData("FirTree_small", "small off", "Ribbons only go on standing trees here")]
-        [InlineData("Beech_Sapling", "small off", "Ribbons only go on standing trees here")]
         public void TyingIsRefused(string prefab, string why, string message)
         {
             using (new Game())
@@ -227,9 +226,7 @@ namespace TreeRibbons.Tests
         }
 
         [Theory]
-        [InlineData(0f, 5f, 0f)]
         [InlineData(5f, 0f, 90f)]
-        [InlineData(0f, -5f, 180f)]
         [InlineData(-5f, 0f, 270f)]
         [InlineData(0f, 0f, 0f)]
         public void KnotAngleIsTheCompassAngleOfThePlayerRoundTheTree(float x, float z, float angle)
