@@ -118,8 +118,7 @@ static class Program
             case "destroy": ((Destructible)d).Destroy(null); break;
             default:
                 hit.m_hitType = Enum.Parse<HitData.HitType>(kind switch { "creature" => "EnemyHit", "tree" => "Tree", _ => kind }, true);
-                if (kind == "creature") hit.m_attacker = new GameObject("Greydwarf").AddComponent<Character>();
-                if (kind == "creature") hit.m_attacker.m_name = "Greydwarf";
+                if (kind == "creature") (hit.m_attacker = new GameObject("Greydwarf").AddComponent<Character>()).m_name = "Greydwarf";
                 d.Damage(hit);
                 break;
         }

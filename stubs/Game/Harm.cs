@@ -10,7 +10,6 @@ public class HitData
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Burning, Impact, Tree, Structural, Turret, Catapult, CinderFire }
     public HitType m_hitType;
     public float m_damage;
-    public Vector3 m_point;
     public Character m_attacker;
     public Character GetAttacker() => m_attacker;
 }
@@ -43,7 +42,7 @@ public class Attack
         foreach (GameObject hit in m_hitPoints)
             hit.GetComponentInParent<IDestructible>()?.Damage(new HitData
             {
-                m_hitType = HitData.HitType.PlayerHit, m_damage = weapon != null ? weapon.m_shared.m_damage : 5f, m_point = point, m_attacker = m_character
+                m_hitType = HitData.HitType.PlayerHit, m_damage = weapon != null ? weapon.m_shared.m_damage : 5f, m_attacker = m_character
             });
     }
 }
@@ -106,7 +105,7 @@ public class Fire : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoDamage(IDestructible toHit)
     {
-        toHit.Damage(new HitData { m_hitType = HitData.HitType.Burning, m_damage = m_damage, m_point = transform.position });
+        toHit.Damage(new HitData { m_hitType = HitData.HitType.Burning, m_damage = m_damage });
     }
 }
 

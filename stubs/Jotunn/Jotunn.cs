@@ -25,9 +25,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibility(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { EnforceModOnClients = enforceMod; EnforceSameVersion = enforceVersion; }
+        public NetworkCompatibility(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
     }
 }
 
@@ -154,8 +152,6 @@ namespace Jotunn.Managers
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; }
-        public ConfigurationSynchronizationEventArgs(bool initial) { InitialSynchronization = initial; }
     }
 
     public class SynchronizationManager
@@ -179,7 +175,7 @@ namespace Jotunn.Managers
                         entry.ConfigFile.SaveOnConfigSet = true;
                         found = true;
                     }
-            if (found) OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs(false));
+            if (found) OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs());
             return found;
         }
 

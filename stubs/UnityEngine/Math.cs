@@ -92,7 +92,6 @@ namespace UnityEngine
         private float[] m_m;
         private Matrix4x4(float[] m) { m_m = m; }
         private float[] M => m_m ?? (m_m = Identity());
-        public static Matrix4x4 identity => new Matrix4x4(Identity());
         private static float[] Identity() => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)

@@ -65,7 +65,6 @@ namespace UnityEngine
             s_all.Add(this);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => !m_destroyed && m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -290,7 +289,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     // The host's frame loop: time goes on, Update runs on active behaviours, then the frame's
@@ -302,7 +300,6 @@ namespace UnityEngine
         public static void Step(float seconds)
         {
             Time.time += seconds;
-            Time.deltaTime = seconds;
             foreach (GameObject go in GameObject.s_all.ToArray())
             {
                 if (!go.activeInHierarchy) continue;
