@@ -163,7 +163,8 @@ namespace TreeRibbons
         if (Time.time < s_nextBuild) return;
         s_nextBuild = Time.time + 0.05f;
         Hide(); s_tree = tree; s_height = height; s_dir = dir;
-        s_preview = RibbonLook.Make(tree.gameObject, dir, height, true, true, out _);
+        // Floored as Place floors it, so a trunk aimed at below the tree's foot shows where the click ties.
+        s_preview = RibbonLook.Make(tree.gameObject, dir, Math.Max(0.03f, height), true, true, out _);
       }
       catch (Exception e) { TreeRibbonsPlugin.Log.LogWarning("Showing where the ribbon goes failed: " + e.Message); Stop(null); }
     }
@@ -233,9 +234,9 @@ namespace TreeRibbons
         string moved = MovedOn(__instance);
         // Checked here too, since this can run before Tick on the same frame and a left click must
         // not tie after the player has moved on.
-        if (moved != null) { Ended(moved); return; }
+        if (moved != null) Ended(moved);
         // A left click takes priority when the same frame also has block or a right click.
-        if (attack) Place(__instance);
+        else if (attack) Place(__instance);
         else if (block | secondaryAttack) Stop("Ribbon put away");
       }
       catch (Exception e) { TreeRibbonsPlugin.Log.LogWarning("Tying the aimed ribbon failed: " + e.Message); Stop(null); }

@@ -93,6 +93,42 @@ namespace TreeRibbons.Tests
         }
 
         [Fact]
+        public void AClickOnTheFrameAimingEndsByItselfDoesNotReachTheGame()
+        {
+            using (new Game())
+            {
+                TreeRibbon tree = Game.Tree();
+                Game.Me.UseHotbarItem(Game.Give(TreeRibbonsPlugin.ItemPrefabName, 1));
+                Frames.Run(0.1f);
+                Game.Me.EquipItem(Game.Give("AxeBronze", 1));
+                Game.Click();
+                Assert.False(RibbonAim.Active);
+                Assert.Contains("Ribbon put away", Game.Messages);
+                Assert.Equal(60f, tree.GetComponent<TreeBase>().m_health);
+            }
+        }
+
+        [Fact]
+        public void APreviewAimedBelowTheTreesFootShowsWhereTheClickTiesIt()
+        {
+            using (new Game())
+            {
+                TreeRibbon tree = Game.Tree();
+                // The trunk's collider reaches a metre under the tree's foot, as on a slope.
+                tree.transform.Find("collider").localPosition = new Vector3(0f, -1f, 0f);
+                Game.Me.LookAt(new Vector3(0f, -1f, 0f));
+                Game.Me.UseHotbarItem(Game.Give(TreeRibbonsPlugin.ItemPrefabName, 1));
+                Frames.Run(0.1f);
+                Transform trunk = tree.transform.Find("trunk");
+                Vector3 shown = trunk.Find("sylero_tree_ribbon_preview").GetComponent<MeshFilter>().sharedMesh.bounds.center;
+                Game.Click();
+                Assert.Equal(0.03f, tree.Data().Height, 3);
+                Vector3 tied = trunk.Find("sylero_tree_ribbon").GetComponent<MeshFilter>().sharedMesh.bounds.center;
+                Assert.Equal(tied.y, shown.y, 3);
+            }
+        }
+
+        [Fact]
         public void AnOpenMenuPausesAiming()
         {
             using (new Game())
