@@ -201,21 +201,21 @@ namespace TreeRibbons
 				if (i > 0) U += (v - prevM).magnitude / (w * 2f);
 				prevM = v;
 
-				var bTop = Vector3.up * (irr - w * 0.5f);
-				var bBot = Vector3.up * (irr + w * 0.5f);
-				// There are four vertex pairs (outer, inner, bottom, top), each with its own
+				var bBot = Vector3.up * (irr - w * 0.5f);
+				var bTop = Vector3.up * (irr + w * 0.5f);
+				// There are four vertex pairs (outer, inner, top, bottom), each with its own
 				// normal so the edges stay hard. Pair f is at indices 2f and 2f+1.
 				var cur = new[]
 				{
-					s.Add(v + bTop, radial, new Vector2(U, 0f)),
-					s.Add(v + bBot, radial, new Vector2(U, 1f)),
-					s.Add(m + bTop, -radial, new Vector2(U, 0f)),
-					s.Add(m + bBot, -radial, new Vector2(U, 1f)),
+					s.Add(v + bBot, radial, new Vector2(U, 0f)),
+					s.Add(v + bTop, radial, new Vector2(U, 1f)),
+					s.Add(m + bBot, -radial, new Vector2(U, 0f)),
+					s.Add(m + bTop, -radial, new Vector2(U, 1f)),
 
-					s.Add(m + bBot, Vector3.up, new Vector2(U, 1f)),
-					s.Add(v + bBot, Vector3.up, new Vector2(U, 1f)),
-					s.Add(m + bTop, Vector3.down, new Vector2(U, 0f)),
-					s.Add(v + bTop, Vector3.down, new Vector2(U, 0f))
+					s.Add(m + bTop, Vector3.up, new Vector2(U, 1f)),
+					s.Add(v + bTop, Vector3.up, new Vector2(U, 1f)),
+					s.Add(m + bBot, Vector3.down, new Vector2(U, 0f)),
+					s.Add(v + bBot, Vector3.down, new Vector2(U, 0f))
 				};
 				if (prev != null)
 				{
@@ -331,12 +331,12 @@ namespace TreeRibbons
 
 			// The tip is cut into a notch: two edges meeting at a point set back along
 			// the last segment.
-			var lastCutNormal = path[pts - 1] - prevTangent * (width * 0.45f);
+			var notch = path[pts - 1] - prevTangent * (width * 0.45f);
 			float half = width * 0.9f * 0.5f;
 			var leftC = path[pts - 1] - prevSide * half;
 			var rightC = path[pts - 1] + prevSide * half;
-			CutEdge(s, leftC, lastCutNormal, prevO, t, prevTangent);
-			CutEdge(s, lastCutNormal, rightC, prevO, t, prevTangent);
+			CutEdge(s, leftC, notch, prevO, t, prevTangent);
+			CutEdge(s, notch, rightC, prevO, t, prevTangent);
 		}
 
 		private static void Edge(RibbonShape s, Vector3 a, Vector3 b,
@@ -489,8 +489,8 @@ namespace TreeRibbons
 			// means about 320,000 pairs.
 			if (count < 6 || count > 800) return false;
 
-			var lift = new int[count];
-			for (var i = 0; i < count; i++) lift[i] = i;
+			var parent = new int[count];
+			for (var i = 0; i < count; i++) parent[i] = i;
 
 			for (var i = 0; i < count; i++)
 			for (var e = i + 1; e < count; e++)
@@ -501,15 +501,15 @@ namespace TreeRibbons
 					&& (lines[2 * i] - lines[2 * e + 1]).sqrMagnitude > 4e-4f
 					&& (lines[2 * i + 1] - lines[2 * e]).sqrMagnitude > 4e-4f
 					&& (lines[2 * i + 1] - lines[2 * e + 1]).sqrMagnitude > 4e-4f) continue;
-				int a = Root(lift, i), b = Root(lift, e);
+				int a = Root(parent, i), b = Root(parent, e);
 				// Unions go through Root, which halves paths, so later lookups stay short.
-				if (a != b) lift[a] = b;
+				if (a != b) parent[a] = b;
 			}
 
 			var sets = new Dictionary<int, List<int>>();
 			for (var i = 0; i < count; i++)
 			{
-				int root = Root(lift, i);
+				int root = Root(parent, i);
 				List<int> set;
 				if (!sets.TryGetValue(root, out set)) sets[root] = set = new List<int>();
 				set.Add(i);
@@ -617,14 +617,14 @@ namespace TreeRibbons
 						float tlen = -py + 0.02f;
 						if (tlen < 0f || tlen > 0.44f) continue;
 						float center = side * (0.030f + tlen * 0.42f);
-						float half2 = 0.065f;
+						float tailHalf = 0.065f;
 						// Near the tail's centre line the bottom is raised, which cuts a V notch
 						// into the end.
-						float bottom = Math.Abs(px - center) < half2 * 0.6f ? 0.44f - (half2 * 0.6f - Math.Abs(px - center)) * 0.7f : 0.44f;
+						float bottom = Math.Abs(px - center) < tailHalf * 0.6f ? 0.44f - (tailHalf * 0.6f - Math.Abs(px - center)) * 0.7f : 0.44f;
 						if (tlen > bottom) continue;
 						float d = Math.Abs(px - center);
-						if (d >= half2) continue;
-						c = d > half2 - 0.018f || tlen > bottom - 0.018f ? shade : red;
+						if (d >= tailHalf) continue;
+						c = d > tailHalf - 0.018f || tlen > bottom - 0.018f ? shade : red;
 					}
 
 					// The knot, drawn last so it sits over the rest.

@@ -590,18 +590,18 @@ namespace TreeRibbons
             fit.Center = mid;
             fit.Measured = true;
             // Logged once per prefab and kind of fit, for up to 40; a wide fit once per prefab, for up to 10.
-            string prefab0 = Utils.GetPrefabName(tree);
-            float lo = 0f, hi = float.MaxValue;
-            // lo ends up as the largest radius and hi as the smallest. The ×200 turns a radius in
-            // metres into a width in centimetres; for example, 0.25 m gives 50 cm.
-            foreach (float r in fit.Outline) { lo = Math.Max(lo, r); hi = Math.Min(hi, r); }
+            string prefab = Utils.GetPrefabName(tree);
+            float largest = 0f, smallest = float.MaxValue;
+            // The ×200 turns a radius in metres into a width in centimetres; for example, 0.25 m
+            // gives 50 cm.
+            foreach (float r in fit.Outline) { largest = Math.Max(largest, r); smallest = Math.Min(smallest, r); }
             // The key ends in /m or /c, so each prefab can log once for a model fit and once for a
             // collider fit.
-            if (s_fitLogged.Count < 40 && s_fitLogged.Add(prefab0 + (fit.FromModel ? "/m" : "/c")))
-                TreeRibbonsPlugin.Log.LogInfo("Ribbon on " + prefab0 + ": fitted to its " + (fit.FromModel ? "model" : "collider") + ", " + (hi * 200f).ToString("0") + "-" + (lo * 200f).ToString("0") + " cm across.");
-            if (wide > 0 && s_bigLogged.Count < 10 && s_bigLogged.Add(prefab0))
-                TreeRibbonsPlugin.Log.LogInfo("Ribbon on " + prefab0 + " at " + Ribbons.Where(tree.transform.position) + " (tree scale " + ScaleOf(tree).ToString("0.00") + "): fitted to its " +
-                    (fit.FromModel ? "model" : "collider") + ", " + (hi * 200f).ToString("0") + "-" + (lo * 200f).ToString("0") + " cm across; " + wide + " of " + outline.Length +
+            if (s_fitLogged.Count < 40 && s_fitLogged.Add(prefab + (fit.FromModel ? "/m" : "/c")))
+                TreeRibbonsPlugin.Log.LogInfo("Ribbon on " + prefab + ": fitted to its " + (fit.FromModel ? "model" : "collider") + ", " + (smallest * 200f).ToString("0") + "-" + (largest * 200f).ToString("0") + " cm across.");
+            if (wide > 0 && s_bigLogged.Count < 10 && s_bigLogged.Add(prefab))
+                TreeRibbonsPlugin.Log.LogInfo("Ribbon on " + prefab + " at " + Ribbons.Where(tree.transform.position) + " (tree scale " + ScaleOf(tree).ToString("0.00") + "): fitted to its " +
+                    (fit.FromModel ? "model" : "collider") + ", " + (smallest * 200f).ToString("0") + "-" + (largest * 200f).ToString("0") + " cm across; " + wide + " of " + outline.Length +
                     " directions reach past " + 15f.ToString("0") + " m from its middle, " +
                     (maxR > 15f ? "kept (this tree's trunk may reach " + maxR.ToString("0") + " m)." : "cut to " + 15f.ToString("0") + " m (a tree at its own size)."));
             return fit;
@@ -673,10 +673,10 @@ namespace TreeRibbons
                 Material m = mr != null ? mr.sharedMaterial : null;
                 if (m == null) continue;
                 string shader = m.shader != null ? m.shader.name : "";
-                string font = (m.name + "|" + mr.gameObject.name + "|" + shader).ToLowerInvariant();
+                string names = (m.name + "|" + mr.gameObject.name + "|" + shader).ToLowerInvariant();
                 // The test covers the material's name, the object's name and the shader's name
                 // together.
-                if (font.Contains("snow")) continue; // a covered surface is the last thing the ribbon should carry
+                if (names.Contains("snow")) continue; // a covered surface is the last thing the ribbon should carry
                 // A Custom/Piece material wins at once, even when a fallback was already noted
                 // earlier.
                 if (shader == "Custom/Piece") return m; // the wooden surface proper

@@ -117,7 +117,7 @@ namespace TreeRibbons
                 nview.ClaimOwnership();
             }
             ZDO zdo = nview.GetZDO();
-            // Every key is written each time, so an untie leaves no old tier or name behind.
+            // Every key is written each time, so an untie leaves no old id or name behind.
             zdo.Set(Ribbons.KeyOn, data != null);
             zdo.Set(Ribbons.KeyBy, data != null ? data.By : 0L);
             zdo.Set(Ribbons.KeyName, data != null ? (data.Name ?? "") : "");
@@ -202,15 +202,15 @@ namespace TreeRibbons
             {
                 return text;
             }
-            string nope;
-            if (MayUntie(me, false, out nope))
+            string why;
+            if (MayUntie(me, false, out why))
             {
                 // The game's own key names, so a changed binding shows as it is.
                 text += "\n[<color=yellow><b>" + "$KEY_AltPlace" + " + " + "$KEY_Use" + "</b></color>] Take the ribbon off";
             }
             else
             {
-                text += "\n<color=#c0c0c0>" + nope + "</color>";
+                text += "\n<color=#c0c0c0>" + why + "</color>";
             }
             return text;
         }
@@ -352,7 +352,7 @@ namespace TreeRibbons
             if (TreeRibbonsPlugin.WhoUnties != null && TreeRibbonsPlugin.WhoUnties.Value == WhoCanUntie.WhoTiedIt && Valid)
             {
                 long by = m_nview.GetZDO().GetLong(Ribbons.KeyBy, 0L);
-                // A ribbon with no tier id (0) passes this check; admins always pass it.
+                // A ribbon with no id of who tied it (0) passes this check; admins always pass it.
                 if (by != 0L && by != p.GetPlayerID() && !Ribbons.IsAdmin())
                 {
                     string name = TiedBy;
@@ -509,7 +509,7 @@ namespace TreeRibbons
             RibbonLook.Fit fit = null;
             try
             {
-                // After three failed tries Make is called with its fourth argument set.
+                // After three failed tries Make draws the ribbon anyway, unmeasured.
                 look = RibbonLook.Make(gameObject, m_dir, m_height, m_tries >= 3, false, out fit);
             }
             catch (Exception e)
