@@ -230,7 +230,7 @@ namespace TreeRibbons
             fit.Center = new Vector3(foot.x, y, foot.z);
             // This is the unmeasured fallback ring. At scale 1 its radius is 0.12 m; at scale 0.1
             // it is 0.12 × 0.3 = 0.036 m; it never goes above 0.5 m.
-            fit.Outline = RibbonDesign.Round(Mathf.Clamp(0.12f * Mathf.Max(0.3f, tree.transform.lossyScale.x), 0.015f, 0.5f));
+            fit.Outline = RibbonDesign.Round(Mathf.Clamp(0.12f * Mathf.Max(0.3f, tree.transform.lossyScale.x), RibbonDesign.MinRadius, 0.5f));
             bool traced = Trace(solid, reach, fit.Center, out Vector3 trunkMid, out float[] trunkOutline);
             List<Vector2> cut = BarkCut(tree, y);
             Vector3 mid = traced ? trunkMid : fit.Center;
@@ -248,7 +248,7 @@ namespace TreeRibbons
             if (RibbonDesign.TrunkRing(cut, near, out Vector2 ringMid, out float ringRadius))
             {
                 Vector3 ringCenter = new Vector3(ringMid.x, y, ringMid.y);
-                float[] ring = RibbonDesign.Round(Mathf.Clamp(ringRadius, 0.015f, MaxRadiusOf(tree)));
+                float[] ring = RibbonDesign.Round(Mathf.Clamp(ringRadius, RibbonDesign.MinRadius, MaxRadiusOf(tree)));
                 // The trunk ring is not a collider, so no inner zone is passed and every near line
                 // may count.
                 if (FromBark(cut, ref ringCenter, ring, false, out MeshRenderer ringBark))
@@ -347,19 +347,19 @@ namespace TreeRibbons
             if (trunk < 0 || !RibbonDesign.Circle(hits[trunk], out Vector3 ringMid, out float ringRadius)) return false;
             // The fitted middle is kept at the ribbon's height, so every outline ray stays level.
             ringMid.y = center.y;
-            outline = new float[64];
+            outline = new float[RibbonDesign.Bins];
             Collider chosen = colliders[trunk];
             // The rays start three radii plus 1 m out, so they begin outside the collider. For
             // example, radius 0.4 gives a start of 2.2 m, and a hit 1.8 m along the ray gives an
             // outline radius of 0.4 m.
             float start = ringRadius * 3f + 1f;
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < RibbonDesign.Bins; i++)
             {
-                float angle = i * Mathf.PI * 2f / 64f;
+                float angle = i * Mathf.PI * 2f / RibbonDesign.Bins;
                 Vector3 dir = new Vector3((float)Math.Sin(angle), 0f, (float)Math.Cos(angle));
                 // A direction that misses takes the fitted circle's radius, and a hit never gives
                 // less than 1.5 cm.
-                outline[i] = chosen.Raycast(new Ray(ringMid + dir * start, -dir), out RaycastHit got, start) ? Mathf.Max(0.015f, start - got.distance) : ringRadius;
+                outline[i] = chosen.Raycast(new Ray(ringMid + dir * start, -dir), out RaycastHit got, start) ? Mathf.Max(RibbonDesign.MinRadius, start - got.distance) : ringRadius;
             }
             mid = ringMid;
             return true;
@@ -584,7 +584,7 @@ namespace TreeRibbons
             int wide = 0;
             // Directions past 15 m are counted before the clamp, so the log can say how many were
             // cut back.
-            for (int i = 0; i < outline.Length; i++) { if (outline[i] > 15f) wide++; outline[i] = Mathf.Clamp(outline[i], 0.015f, maxR); }
+            for (int i = 0; i < outline.Length; i++) { if (outline[i] > RibbonDesign.MaxRadius) wide++; outline[i] = Mathf.Clamp(outline[i], RibbonDesign.MinRadius, maxR); }
             // Smoothing runs after clamping, so it never reintroduces an outlier.
             fit.Outline = RibbonDesign.Smooth(outline);
             fit.Center = mid;
@@ -602,8 +602,8 @@ namespace TreeRibbons
             if (wide > 0 && s_bigLogged.Count < 10 && s_bigLogged.Add(prefab))
                 TreeRibbonsPlugin.Log.LogInfo("Ribbon on " + prefab + " at " + Ribbons.Where(tree.transform.position) + " (tree scale " + ScaleOf(tree).ToString("0.00") + "): fitted to its " +
                     (fit.FromModel ? "model" : "collider") + ", " + (smallest * 200f).ToString("0") + "-" + (largest * 200f).ToString("0") + " cm across; " + wide + " of " + outline.Length +
-                    " directions reach past " + 15f.ToString("0") + " m from its middle, " +
-                    (maxR > 15f ? "kept (this tree's trunk may reach " + maxR.ToString("0") + " m)." : "cut to " + 15f.ToString("0") + " m (a tree at its own size)."));
+                    " directions reach past " + RibbonDesign.MaxRadius.ToString("0") + " m from its middle, " +
+                    (maxR > RibbonDesign.MaxRadius ? "kept (this tree's trunk may reach " + maxR.ToString("0") + " m)." : "cut to " + RibbonDesign.MaxRadius.ToString("0") + " m (a tree at its own size)."));
             return fit;
         }
 

@@ -88,8 +88,8 @@ namespace TreeRibbons
             // The recipe exists in the item table only after Jotunn has registered the items, so
             // the first apply has to wait for this.
             ItemManager.OnItemsRegistered += ApplyRecipe;
-            FileLog.Info(Log, "TreeRibbons " + Version + " loaded. Ribboned trees " + (Protect.Value ? "cannot be harmed" : "are only marked") + ".");
-            Log.LogInfo("TreeRibbons " + Version + " loaded.");
+            FileLog.Info(Log, ModName + " " + Version + " loaded. Ribboned trees " + (Protect.Value ? "cannot be harmed" : "are only marked") + ".");
+            Log.LogInfo(ModName + " " + Version + " loaded.");
         }
 
         void Update()
@@ -160,11 +160,11 @@ namespace TreeRibbons
             AimHeight = Own(cfg, TyingSection, "Aim the ribbon", true,
                 "Using a ribbon from the hotbar on a tree shows the ribbon on the trunk where you look, at that "
                 + "height, and it follows as you aim: left click ties it there, right click puts it away. "
-                + "Aiming also stops by itself when you look at no trunk for " + 6f.ToString("0") + " seconds, walk "
+                + "Aiming also stops by itself when you look at no trunk for " + RibbonAim.GiveUpAfter.ToString("0") + " seconds, walk "
                 + "away from the tree, take something else in hand, or sit down or take hold of something. "
                 + "Off: it is tied straight away, at chest height, round the tree you look at.");
             HitMessage = Own(cfg, DisplaySection, "Message when you hit one", true,
-                "When you hit a ribboned tree, a short message says it can't be cut (at most every " + 3f.ToString("0") + " seconds). Off: no message.");
+                "When you hit a ribboned tree, a short message says it can't be cut (at most every " + Ribbons.MessageEvery.ToString("0") + " seconds). Off: no message.");
         }
 
         void AddItem()
