@@ -542,7 +542,7 @@ namespace TreeRibbons
 				middle = ring;
 				radius = 0f;
 				foreach (var i in set)
-					radius = Math.Max(radius, Math.Max((float)(lines[2 * i] - ring).magnitude, (float)(lines[2 * i + 1] - ring).magnitude));
+					radius = Math.Max(radius, Math.Max((lines[2 * i] - ring).magnitude, (lines[2 * i + 1] - ring).magnitude));
 			}
 			return miss < float.MaxValue;
 		}
@@ -628,7 +628,7 @@ namespace TreeRibbons
 					}
 
 					// The knot, drawn last so it sits over the rest.
-					float u = px / 0.09f, v = (py + 0.0f) / 0.075f;
+					float u = px / 0.09f, v = py / 0.075f;
 					float d2 = u * u + v * v;
 					if (d2 < 1.0f)
 						c = d2 > 0.70f ? shade : lit;

@@ -569,7 +569,7 @@ namespace TreeRibbons
         private static float[] s_traceRadii = s_noRadii;
         private static int s_traceTrunk = -1;
         private static HashSet<string> s_bigLogged = new HashSet<string>();
-        private static readonly Dictionary<UnityEngine.Material, UnityEngine.Material> s_sway = new Dictionary<UnityEngine.Material, UnityEngine.Material>();
+        private static readonly Dictionary<Material, Material> s_sway = new Dictionary<Material, Material>();
         private static readonly HashSet<string> s_swayLogged = new HashSet<string>();
 
         private static float ScaleOf(GameObject tree)

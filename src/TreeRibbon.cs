@@ -192,7 +192,7 @@ namespace TreeRibbons
                 return "";
             }
             string by = TiedBy;
-            string text = "\n" + "<color=#ff8a75>Tied with a ribbon</color>" + (by.Length > 0 ? " <color=#c0c0c0>(" + by + ")</color>" : "");
+            string text = "\n<color=#ff8a75>Tied with a ribbon</color>" + (by.Length > 0 ? " <color=#c0c0c0>(" + by + ")</color>" : "");
             if (!Ribbons.ProtectOn)
             {
                 text += "\n<color=#c0c0c0>Only a marker here: it can still be cut down</color>";
@@ -206,7 +206,7 @@ namespace TreeRibbons
             if (MayUntie(me, false, out why))
             {
                 // The game's own key names, so a changed binding shows as it is.
-                text += "\n[<color=yellow><b>" + "$KEY_AltPlace" + " + " + "$KEY_Use" + "</b></color>] Take the ribbon off";
+                text += "\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Take the ribbon off";
             }
             else
             {
@@ -288,7 +288,7 @@ namespace TreeRibbons
             if (Ribboned)
             {
                 p.Message(MessageHud.MessageType.Center, "This tree has a ribbon already. " +
-                    "$" + "KEY_AltPlace" + " + " + "$" + "KEY_Use" + " takes it off");
+                    "$KEY_AltPlace + $KEY_Use takes it off");
                 return true;
             }
             // A ward the player has no access to keeps the ribbon off.
