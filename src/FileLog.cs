@@ -19,9 +19,9 @@ namespace TreeRibbons
                 if (!s_looked)
                 {
                     s_looked = true;
-                    foreach (ILogListener ll in Logger.Listeners)
+                    foreach (ILogListener listener in Logger.Listeners)
                     {
-                        if (ll is DiskLogListener) { s_disk = ll; break; }
+                        if (listener is DiskLogListener) { s_disk = listener; break; }
                     }
                 }
                 if (s_disk != null)

@@ -161,11 +161,10 @@ namespace TreeRibbons
 
 			Knot(s, center, side, up, d, knotZ, knotX, knotY);
 
-			float L = EndLength;
 			// EndLength is used here as a plain factor on the knot depth, not as a length.
 			var start = center - up * (knotX * 0.30f) + d * (knotY * EndLength);
-			Tail(s, start, side, up, d, -1f, L, width * 0.75f, thick, knotY);
-			Tail(s, start, side, up, d, 1f, L * 0.85f, width * 0.75f, thick, knotY);
+			Tail(s, start, side, up, d, -1f, EndLength, width * 0.75f, thick, knotY);
+			Tail(s, start, side, up, d, 1f, EndLength * 0.85f, width * 0.75f, thick, knotY);
 			return s;
 		}
 
@@ -277,7 +276,7 @@ namespace TreeRibbons
 					+ o * (knot * 0.25f + length * 0.12f * f * f);
 			}
 
-			int[] prevU = null, prevV = null;
+			int[] prevFront = null, prevBack = null;
 			Vector3 prevTangent = -up, prevO = o, prevSide = side;
 			for (var p = 0; p <= pts - 1; p++)
 			{
@@ -299,31 +298,31 @@ namespace TreeRibbons
 				var ce = tip;
 				var re = path[p] + cutSide * hw;
 
-				var cu = new[]
+				var front = new[]
 				{
 					s.Add(le + no * (t * 0.5f), no, new Vector2(uu, 0f)),
 					s.Add(ce + no * (t * 0.5f), no, new Vector2(uu, 0.5f)),
 					s.Add(re + no * (t * 0.5f), no, new Vector2(uu, 1f))
 				};
-				var cv = new[]
+				var back = new[]
 				{
 					s.Add(le - no * (t * 0.5f), -no, new Vector2(uu, 0f)),
 					s.Add(ce - no * (t * 0.5f), -no, new Vector2(uu, 0.5f)),
 					s.Add(re - no * (t * 0.5f), -no, new Vector2(uu, 1f))
 				};
-				if (prevU != null)
+				if (prevFront != null)
 				{
-					s.Quad(prevU[0], prevU[1], cu[1], cu[0]);
-					s.Quad(prevU[1], prevU[2], cu[2], cu[1]);
-					s.Quad(prevV[0], prevV[1], cv[1], cv[0]);
-					s.Quad(prevV[1], prevV[2], cv[2], cv[1]);
+					s.Quad(prevFront[0], prevFront[1], front[1], front[0]);
+					s.Quad(prevFront[1], prevFront[2], front[2], front[1]);
+					s.Quad(prevBack[0], prevBack[1], back[1], back[0]);
+					s.Quad(prevBack[1], prevBack[2], back[2], back[1]);
 
 					// Without these the trunk shows through the sides of the cloth.
 					Edge(s, path[p - 1] - prevSide * (width * (1f - 0.1f * (p - 1) / (pts - 1)) * 0.5f), le, prevO, no, t, -cutSide);
 					Edge(s, path[p - 1] + prevSide * (width * (1f - 0.1f * (p - 1) / (pts - 1)) * 0.5f), re, prevO, no, t, cutSide);
 				}
-				prevU = cu;
-				prevV = cv;
+				prevFront = front;
+				prevBack = back;
 				prevTangent = seg;
 				prevO = no;
 				prevSide = cutSide;
